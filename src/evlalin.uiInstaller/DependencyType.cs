@@ -1,0 +1,7 @@
+namespace evlalin.uiInstaller
+{
+    public enum DependencyType
+    {
+        CopyToBin = 0,
+    }
+}
