@@ -23,7 +23,7 @@ namespace evlalin.uiInstaller
                 
                 registrations.Aggregate(
                     Enumerable.Empty<string>(),
-                    (before, registration) => before.Union(registration.AsCommandLineArguments(executablesRootDirectory))
+                    (before, registration) => before.Concat(registration.AsCommandLineArguments(executablesRootDirectory))
                 ),
 
                 true

@@ -139,9 +139,9 @@ namespace evlalin.uiInstaller
             var doc = new XDocument();
 
             doc.Add(new XElement("InstallConfig",
-                new XElement("LinkPath",              new XAttribute("Value", LinkPath)),
-                new XElement("LinkDescription",       new XAttribute("Value", LinkDescription)),
-                new XElement("ExecutablePath",        new XAttribute("Value", ExecutablePath)),
+                new XElement("LinkPath",              LinkPath == null ? null : new XAttribute("Value", LinkPath)),
+                new XElement("LinkDescription",       LinkDescription == null ? null : new XAttribute("Value", LinkDescription)),
+                new XElement("ExecutablePath",        ExecutablePath == null ? null : new XAttribute("Value", ExecutablePath)),
                 new XElement("UrlSchemeRegistrations", urls)
             ));
 
