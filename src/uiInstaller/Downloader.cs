@@ -195,6 +195,12 @@ namespace evlalin.uiInstaller
             await Task.Run(async () => {
                 CreateNeccessaryDirectories(destinationPath);
 
+                if (entry.Name == "")
+                {
+                    Directory.CreateDirectory(destinationPath);
+                    return;
+                }
+
                 using (var stream = entry.Open())
                 using (var fs = File.OpenWrite(destinationPath))
                 {
@@ -285,9 +291,9 @@ namespace evlalin.uiInstaller
         {
             var components = new List<string>();
 
-            foreach (var component in filePath.Split(Path.DirectorySeparatorChar))
+            foreach (var component in filePath.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar))
             {
-                if (component == ".." || component == "." || component.EndsWith(":"))
+                if (component == "" || component == ".." || component == "." || component.EndsWith(":"))
                     continue;
 
                 components.Add(component);
@@ -301,7 +307,7 @@ namespace evlalin.uiInstaller
 
         private void CreateNeccessaryDirectories(string filePath)
         {
-            var parts = filePath.Split(Path.DirectorySeparatorChar);
+            var parts = filePath.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
 
             if (parts.Length <= 1)
                 return;

@@ -136,13 +136,26 @@ namespace evlalin.uiInstaller
                 ));
             }
 
+            var deps = new List<XElement>();
+
+            foreach (var dep in (_Dependencies ?? new Dependency[0]))
+            {
+                deps.Add(new XElement("Dependency",
+                    new XAttribute("Type",        dep.DependencyType),
+                    new XAttribute("Id",          dep.Identifier),
+                    new XAttribute("Version",     dep.Version),
+                    new XAttribute("DisplayName", dep.DisplayName)
+                ));
+            }
+
             var doc = new XDocument();
 
             doc.Add(new XElement("InstallConfig",
                 new XElement("LinkPath",              LinkPath == null ? null : new XAttribute("Value", LinkPath)),
                 new XElement("LinkDescription",       LinkDescription == null ? null : new XAttribute("Value", LinkDescription)),
                 new XElement("ExecutablePath",        ExecutablePath == null ? null : new XAttribute("Value", ExecutablePath)),
-                new XElement("UrlSchemeRegistrations", urls)
+                new XElement("UrlSchemeRegistrations", urls),
+                new XElement("Dependencies",           deps)
             ));
 
             return doc;

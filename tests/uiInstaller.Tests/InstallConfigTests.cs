@@ -52,7 +52,8 @@ namespace evlalin.uiInstaller.Tests
         public void AsXmlIsReadBackAsTheSameConfiguration(string elements)
         {
             var config = Read("<InstallConfig>" + elements +
-                "<UrlSchemeRegistrations><UrlSchemeRegistration Scheme='app' ExecutablePath='app.exe' /></UrlSchemeRegistrations></InstallConfig>");
+                "<UrlSchemeRegistrations><UrlSchemeRegistration Scheme='app' ExecutablePath='app.exe' /></UrlSchemeRegistrations>" +
+                "<Dependencies><Dependency Id='vc' Version='14' DisplayName='VC' /></Dependencies></InstallConfig>");
 
             var readBack = Read(config.AsXml().ToString());
 
@@ -60,6 +61,7 @@ namespace evlalin.uiInstaller.Tests
             Assert.Equal(config.LinkDescription, readBack.LinkDescription);
             Assert.Equal(config.ExecutablePath, readBack.ExecutablePath);
             Assert.Equal("app app.exe", string.Join(" ", readBack.UrlSchemeRegistrations.Select(url => url.Scheme + " " + url.ExecutablePath)));
+            Assert.Equal("CopyToBin vc 14 VC", string.Join(" ", readBack.Dependencies.Select(dep => $"{dep.DependencyType} {dep.Identifier} {dep.Version} {dep.DisplayName}")));
         }
 
         [Fact]
