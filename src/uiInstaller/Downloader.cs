@@ -91,10 +91,8 @@ namespace evlalin.uiInstaller
 
                     await UnzipResponse(response.Content, subDirectory);
                 
-                    var tempFile2 = Directory.GetFiles(subDirectory)
-                                             .FirstOrDefault(file => file.EndsWith(".exe", StringComparison.OrdinalIgnoreCase));
-
-                    return tempFile2;
+                    return Directory.GetFiles(subDirectory)
+                                    .FirstOrDefault(file => file.EndsWith(".exe", StringComparison.OrdinalIgnoreCase));
                     
                 default:
                     throw new Exception("bad content type: " + response.Content.Headers.ContentType.MediaType);
@@ -271,7 +269,7 @@ namespace evlalin.uiInstaller
                 throw new InstallerException(ex, "Download failed: {0}", ex.Message);
             }
 
-            App.WriteLine("{0} ({1})", ((int) response.StatusCode).ToString(), response.Content.Headers.ContentType);
+            App.WriteLine("{0} ({1})", (int)response.StatusCode, response.Content.Headers.ContentType);
 
             if (response.StatusCode != HttpStatusCode.OK)
             {
@@ -312,9 +310,7 @@ namespace evlalin.uiInstaller
             if (parts.Length <= 1)
                 return;
 
-            var dirs = Path.Combine(
-                string.Join(Path.DirectorySeparatorChar.ToString(), parts.Take(parts.Length - 1))
-            );
+            var dirs = string.Join(Path.DirectorySeparatorChar.ToString(), parts.Take(parts.Length - 1));
                 
             if (Directory.Exists(dirs) == false)
                 Directory.CreateDirectory(dirs);

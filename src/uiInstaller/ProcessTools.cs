@@ -8,7 +8,7 @@ namespace evlalin.uiInstaller
     {
         public static async Task<(string, string)> RunProgramAndReadOutput(string program, params string[] arguments)
         {
-            string argumentString = string.Join(" ", arguments.Select(arg => "\"" + arg.ToString() + "\""));
+            string argumentString = string.Join(" ", arguments.Select(arg => "\"" + arg + "\""));
             App.Write("Executing program at `{0}' with arguments `{1}' ... ", program, argumentString);
 
             System.Diagnostics.ProcessStartInfo startInfo = new System.Diagnostics.ProcessStartInfo(program);
@@ -44,7 +44,7 @@ namespace evlalin.uiInstaller
 
         public static void ExecuteProgram(string program, System.Collections.Generic.IEnumerable<string> arguments, bool waitForExit)
         {
-            string argumentString = string.Join(" ", arguments.Select(arg => "\"" + arg.ToString() + "\""));
+            string argumentString = string.Join(" ", arguments.Select(arg => "\"" + arg + "\""));
             App.Write("Executing program at `{0}' with arguments `{1}' ... ", program, argumentString);
 
             System.Diagnostics.ProcessStartInfo startInfo = new System.Diagnostics.ProcessStartInfo(program);
