@@ -191,13 +191,13 @@ namespace evlalin.uiInstaller
             App.Write("  Unpacking `{0}' ... ", entry.FullName);
 
             await Task.Run(async () => {
-                CreateNeccessaryDirectories(destinationPath);
-
                 if (entry.Name == "")
                 {
                     Directory.CreateDirectory(destinationPath);
                     return;
                 }
+
+                CreateNeccessaryDirectories(destinationPath);
 
                 using (var stream = entry.Open())
                 using (var fs = File.OpenWrite(destinationPath))
